@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using WhisprFree.Core.Refinement;
+using static WhisprFree.Platform.Interop.Win32;
 
 namespace WhisprFree.Platform.Refinement;
 
@@ -34,10 +34,4 @@ public sealed class ForegroundContextProvider : IForegroundContextProvider
             return null;
         }
     }
-
-    [DllImport("user32.dll")]
-    private static extern nint GetForegroundWindow();
-
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint hWnd, out uint lpdwProcessId);
 }
