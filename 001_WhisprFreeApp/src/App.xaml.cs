@@ -70,7 +70,7 @@ public partial class App : System.Windows.Application
         _overlay.RestartRequested += Restart;
         _overlay.HideRequested += () =>
         {
-            _settings.OverlayMode = OverlayMode.HidePill;     // hide the resting pill too
+            _settings.OverlayMode = OverlayMode.Hidden;     // hide the resting pill too
             _settingsStore.Save(_settings);
             ApplyOverlay(DictationStatus.Idle);
         };
@@ -256,10 +256,10 @@ public partial class App : System.Windows.Application
         DiagnosticLog.Write($"app: pipeline status -> {status}");
         var trayText = status switch
         {
-            DictationStatus.Listening => "WhisprFree — Listening…",
+            DictationStatus.Recording => "WhisprFree — Listening…",
             DictationStatus.Transcribing => "WhisprFree — Transcribing…",
             DictationStatus.Refining => "WhisprFree — Refining…",
-            DictationStatus.Inserting => "WhisprFree — Inserting…",
+            DictationStatus.Injecting => "WhisprFree — Inserting…",
             _ => $"WhisprFree {AppVersion} ({BuildStamp}) — hold Ctrl+Win to talk",
         };
         UpdateStatus(trayText);
@@ -276,7 +276,7 @@ public partial class App : System.Windows.Application
     {
         if (_overlay is null) return;
         if (status != DictationStatus.Idle) { _overlay.ShowStatus(status); return; }
-        if (_settings.OverlayMode == OverlayMode.AlwaysShowPill) _overlay.ShowIdle();
+        if (_settings.OverlayMode == OverlayMode.AlwaysVisible) _overlay.ShowIdle();
         else _overlay.HideOverlay();
     }
 

@@ -41,7 +41,7 @@ public partial class SettingsWindow : Window
     {
         Result.RefinementEnabled = EnableCleanup.IsChecked == true;
         // A null selection falls back to a fixed default instead of throwing on the nullable cast.
-        Result.Provider = (RefinerProvider?)ProviderBox.SelectedItem ?? RefinerProvider.Off;
+        Result.Provider = (RefinerProvider?)ProviderBox.SelectedItem ?? RefinerProvider.Claude;
         Result.ApiKey = ApiKeyBox.Password;
         Result.Model = ModelBox.Text.Trim();
         Result.CustomBaseUrl = BaseUrlBox.Text.Trim();
@@ -55,7 +55,7 @@ public partial class SettingsWindow : Window
         // Unparsable text keeps the previous GpuDevice value rather than resetting it.
         if (int.TryParse(GpuBox.Text.Trim(), out var gpu))
             Result.GpuDevice = gpu;
-        Result.OverlayMode = (OverlayMode?)OverlayBox.SelectedItem ?? OverlayMode.WhileDictating;
+        Result.OverlayMode = (OverlayMode?)OverlayBox.SelectedItem ?? OverlayMode.WhenActive;
         Result.VoiceCommandsEnabled = EnableVoiceCommands.IsChecked == true;
         DialogResult = true;
     }

@@ -82,7 +82,7 @@ public partial class StatusOverlay : Window
             DictationStatus.Recording => ("Listening…", Red, true),
             DictationStatus.Transcribing => ("Transcribing…", Amber, false),
             DictationStatus.Refining => ("Refining…", Blue, false),
-            DictationStatus.Inserting => ("Inserting…", Green, false),
+            DictationStatus.Injecting => ("Inserting…", Green, false),
             _ => ("", Idle, false)
         };
 
