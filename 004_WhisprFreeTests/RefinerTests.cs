@@ -47,6 +47,7 @@ public class RefinerTests
         Assert.Equal("Hello, Anya.", text);
         var request = Assert.Single(server.Requests);
         Assert.Equal(("POST", "/v1/chat/completions"), (request.Method, request.Path));
+        Assert.Equal("Bearer secret", request.Headers["Authorization"]);
         var body = JsonDocument.Parse(request.Body).RootElement;
         Assert.Equal("local-model", body.GetProperty("model").GetString());
         var messages = body.GetProperty("messages");
