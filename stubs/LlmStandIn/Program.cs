@@ -32,12 +32,16 @@ while (true)
     else
     {
         using var reader = new StreamReader(request.InputStream);
-        var body = JsonNode.Parse(await reader.ReadToEndAsync()) ?? new JsonObject();
+        JsonObject? body;
+        try { body = JsonNode.Parse(await reader.ReadToEndAsync()) as JsonObject; }
+        catch (JsonException) { body = null; }
         var key = isMessages ? request.Headers["x-api-key"] : request.Headers["Authorization"]?.Replace("Bearer", "").Trim();
-        var transcript = Transcript(body);
-        var model = body["model"]?.GetValue<string>() ?? "";
+        var transcript = body is null ? null : Transcript(body);
+        var model = body?["model"]?.GetValue<string>() ?? "";
 
-        if (string.IsNullOrWhiteSpace(key))
+        if (body is null)
+            (status, reply) = (400, Error(isMessages, "invalid_request_error", "the body is not a JSON object"));
+        else if (string.IsNullOrWhiteSpace(key))
             (status, reply) = (401, Error(isMessages, "authentication_error", "missing API key"));
         else if (transcript is null)
             (status, reply) = (400, Error(isMessages, "invalid_request_error", "the last user message has no transcript block"));
@@ -61,13 +65,20 @@ while (true)
             });
     }
 
-    Console.WriteLine($"{request.HttpMethod} {path} -> {status}");
     var bytes = Encoding.UTF8.GetBytes(reply.ToJsonString());
-    context.Response.StatusCode = status;
-    context.Response.ContentType = "application/json";
-    context.Response.ContentLength64 = bytes.Length;
-    await context.Response.OutputStream.WriteAsync(bytes);
-    context.Response.Close();
+    try
+    {
+        context.Response.StatusCode = status;
+        context.Response.ContentType = "application/json";
+        context.Response.ContentLength64 = bytes.Length;
+        await context.Response.OutputStream.WriteAsync(bytes);
+        context.Response.Close();
+        Console.WriteLine($"{request.HttpMethod} {path} -> {status}");
+    }
+    catch (ObjectDisposedException)
+    {
+        // The listener has answered this request itself (off Windows, 411 to a POST without a Content-Length).
+    }
 }
 
 // Each API's error shape: Messages wraps it in a typed envelope, Chat Completions in "error".
