@@ -33,6 +33,8 @@ public sealed class PlatformTests : IDisposable
 
         File.WriteAllText(path, "{ not json");
         Assert.Equal(JsonSerializer.Serialize(new AppSettings()), JsonSerializer.Serialize(new JsonSettingsStore(path).Load()));
+        // The default GPU is the first one, index 0, the only one a single-GPU machine has.
+        Assert.Equal(0, new JsonSettingsStore(path).Load().GpuDevice);
     }
 
     [Fact]

@@ -137,13 +137,14 @@ public sealed class DictationOrchestrator
         var context = _contextProvider?.Capture() ?? RefinementContext.None;
 
         // Exceptions inside the worker are raised through Failed rather than thrown, and the
-        // finally block always returns the status to Idle. The one exception is a token cancelled
-        // before Task.Run starts, which skips the delegate entirely.
+        // finally block returns the status to Idle unless a new recording has started. The
+        // one exception is a token cancelled before Task.Run starts, which skips the delegate
+        // entirely.
         await Task.Run(async () =>
         {
             try
             {
-                SetStatus(DictationStatus.Transcribing);
+                SetWorkerStatus(DictationStatus.Transcribing);
                 var transcript = (await _transcriber.TranscribeAsync(samples, cancellationToken).ConfigureAwait(false))
                     .Trim();
 
@@ -161,7 +162,7 @@ public sealed class DictationOrchestrator
 
                 if (transcript.Length > 0 && _refiner is not null)
                 {
-                    SetStatus(DictationStatus.Refining);
+                    SetWorkerStatus(DictationStatus.Refining);
                     transcript = (await _refiner.RefineAsync(transcript, context, cancellationToken).ConfigureAwait(false))
                         .Trim();
                 }
@@ -175,7 +176,7 @@ public sealed class DictationOrchestrator
                 // refinement ran.
                 transcript = BrandNormalizer.Normalize(transcript);
 
-                SetStatus(DictationStatus.Injecting);
+                SetWorkerStatus(DictationStatus.Injecting);
                 var injected = await _injector.InjectAsync(transcript, cancellationToken).ConfigureAwait(false);
                 // false means the text was left on the clipboard, so it is reported as dropped,
                 // not as a failure.
@@ -194,10 +195,19 @@ public sealed class DictationOrchestrator
             }
             finally
             {
-                SetStatus(DictationStatus.Idle);
+                SetWorkerStatus(DictationStatus.Idle);
             }
         }, cancellationToken).ConfigureAwait(false);
     }
 
     private void SetStatus(DictationStatus status) => StatusChanged?.Invoke(status);
+
+    /// <summary>
+    /// A stage of a stop's worker. A new recording started while this earlier job runs keeps its
+    /// Recording status, so the overlay is not told this job's stage or its Idle.
+    /// </summary>
+    private void SetWorkerStatus(DictationStatus status)
+    {
+        if (!_capture.IsCapturing) SetStatus(status);
+    }
 }

@@ -15,8 +15,8 @@ public sealed class AppSettings
     public CleanupStyle Style { get; set; } = CleanupStyle.Light;
     public bool VoiceCommandsEnabled { get; set; }
 
-    /// <summary>Index of the GPU to run Whisper on. Defaults to 1.</summary>
-    public int GpuDevice { get; set; } = 1;
+    /// <summary>Index of the GPU to run Whisper on. Defaults to 0, the first GPU.</summary>
+    public int GpuDevice { get; set; } = 0;
 
     /// <summary>
     /// Empty means not set; nothing in these settings checks it against the chosen provider.
