@@ -216,9 +216,8 @@ public partial class App : System.Windows.Application
             UpdateStatus("WhisprFree — Loading speech engine…");
             // Creation runs on Task.Run so that loading the model does not block whichever thread
             // this continuation is on.
-            var transcriber = await Task.Run(
+            _transcriber = await Task.Run(
                 () => WhisperTranscriber.Create(modelPath, preferGpu: true, language: "auto", gpuDevice: _settings.GpuDevice)).ConfigureAwait(false);
-            _transcriber = transcriber;
 
             UpdateStatus("WhisprFree — Warming up GPU…");
             DiagnosticLog.Write("app: warming up engine");
@@ -327,8 +326,7 @@ public partial class App : System.Windows.Application
                 if (string.IsNullOrEmpty(path)) path = Environment.ProcessPath;
                 // This uses local time. It yields, for example, "May 23 14:41", and gives "?" when
                 // the path is unknown or the file cannot be read.
-                var t = string.IsNullOrEmpty(path) ? "?" : File.GetLastWriteTime(path).ToString("MMM d HH:mm");
-                return t;
+                return string.IsNullOrEmpty(path) ? "?" : File.GetLastWriteTime(path).ToString("MMM d HH:mm");
             }
             catch { return "?"; }
         }

@@ -14,7 +14,7 @@ public static class Program
     {
         // This must come first. During install or update hooks Velopack may handle the invocation
         // and exit the process before any WPF object is created.
-        global::Velopack.VelopackApp.Build().Run();
+        Velopack.VelopackApp.Build().Run();
         var app = new App();
         // InitializeComponent is called by hand because this custom Main replaces the generated
         // entry point that would normally call it.
